@@ -17,5 +17,6 @@ public enum RunState
     Failed,
     TimedOut,
     Cancelled,
-    Skipped
+    Skipped,
+    Stopped
 }

@@ -21,12 +21,12 @@ public interface IWorkflowRunHost
     /// </summary>
     Task<AppSettings> SaveSettingsForRunAsync();
     AppSettings ReadCurrentRunPreferences();
-    string CheckDesktop(bool requireIdleForeground);
+    string CheckDesktop(bool wakeForForeground);
     Task<bool> WaitForCountdownAsync();
     void InteractionChanged();
     void RoundStarting();
     void SummaryChanged();
-    void QueueControlsChanged(bool canStop);
+    void QueueControlsChanged(bool running);
     void SetStatus(string message, WorkflowRunTone tone);
     void SetScheduledStatus(string message);
     void OnToolStatus(ToolStatusUpdate update);

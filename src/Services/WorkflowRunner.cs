@@ -109,8 +109,8 @@ public sealed class WorkflowRunner
         var canRerun = !IsBusy && !_host.IsStartBlocked &&
             !_monitoringCancellation.IsCancellationRequested &&
             source?.WorkflowRunId == LastSummary.WorkflowRunId;
-        var shouldRerun = _host.ShowMessage(LastSummary.Title, LastSummary.Details, primaryAction: false,
-            secondaryAction: canRerun);
+        var shouldRerun = _host.ShowMessage(LastSummary.Title, LastSummary.Details, false,
+            canRerun);
         if (!shouldRerun || !canRerun || _rerunSource != source ||
             IsBusy || _host.IsStartBlocked) return;
         // source is non-null here because canRerun required its WorkflowRunId to equal

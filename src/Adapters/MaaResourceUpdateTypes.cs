@@ -1,0 +1,12 @@
+namespace GachaOps.Core.Adapters
+{
+    /// <summary>The remote resource version against the local one; UpdateAsync applies it.</summary>
+    internal sealed record MaaResourceUpdatePlan(string? LocalVersion, string RemoteVersion)
+    {
+        public bool UpdateAvailable => LocalVersion != RemoteVersion;
+    }
+
+    internal sealed record MaaResourceUpdateResult(bool Succeeded, string? Error = null);
+
+    internal sealed record MaaResourceRecoveryResult(MaaResourceRecoveryKind Kind, string? Message = null);
+}

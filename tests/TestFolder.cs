@@ -1,0 +1,11 @@
+namespace GachaOps.Core.Tests;
+
+static class TestFolder
+{
+    public static string Create()
+    {
+        var path = Path.Combine(Path.GetTempPath(), "gachaops-tests", Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(path);
+        return path;
+    }
+}
