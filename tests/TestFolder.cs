@@ -1,3 +1,5 @@
+[assembly: CollectionBehavior(DisableTestParallelization = true)] // The stand-in tools are found by process name.
+
 namespace GachaOps.Core.Tests;
 
 static class TestFolder
