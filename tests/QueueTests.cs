@@ -58,6 +58,7 @@ public class QueueTests
         using var running = Process.Start(settings.MaaEndPath);
         try
         {
+            while (!File.Exists(Path.Combine(Path.GetDirectoryName(settings.MaaEndPath)!, "debug", "maaend.log"))) await Task.Delay(50);
             var queue = new AutomationQueueService();
             var (result, records, _) = await RunAsync(settings, queue);
             Assert.Equal(QueueRunResult.NotAllPlannedTasksCompleted, result);
