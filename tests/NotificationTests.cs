@@ -1,5 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
 using GachaOps.Core.Models;
 using GachaOps.Core.Services;
 
@@ -7,40 +5,12 @@ namespace GachaOps.Core.Tests;
 
 public class NotificationTests
 {
-    /// <summary>Answers every request on 127.0.0.1, 500 for paths under /fail, and keeps what it got.</summary>
-    sealed class Listener : IDisposable
-    {
-        readonly HttpListener _listener = new();
-        public List<string> Requests { get; } = [];
-        public string Url { get; }
-
-        public Listener()
-        {
-            var port = new TcpListener(IPAddress.Loopback, 0);
-            port.Start();
-            Url = $"http://127.0.0.1:{((IPEndPoint)port.LocalEndpoint).Port}/";
-            port.Stop();
-            _listener.Prefixes.Add(Url);
-            _listener.Start();
-            _ = Task.Run(async () =>
-            {
-                while (_listener.IsListening)
-                {
-                    var context = await _listener.GetContextAsync();
-                    lock (Requests) Requests.Add(context.Request.Url!.AbsolutePath + " " + new StreamReader(context.Request.InputStream).ReadToEnd());
-                    context.Response.StatusCode = context.Request.Url.AbsolutePath.StartsWith("/fail") ? 500 : 200;
-                    context.Response.Close();
-                }
-            });
-        }
-
-        public void Dispose() => _listener.Close();
-    }
+    static LoopbackServer Listener() => new(path => path.StartsWith("/fail") ? (500, []) : LoopbackServer.Text("{}"));
 
     [Fact]
     public async Task One_notification_goes_through_every_enabled_channel()
     {
-        using var listener = new Listener();
+        using var listener = Listener();
         var settings = new AppSettings
         {
             BarkEnabled = true, BarkServerUrl = listener.Url, BarkDeviceKey = "key",
@@ -57,7 +27,7 @@ public class NotificationTests
     [Fact]
     public async Task A_failing_server_is_reported_while_the_other_channel_is_sent()
     {
-        using var listener = new Listener();
+        using var listener = Listener();
         var settings = new AppSettings
         {
             BarkEnabled = true, BarkServerUrl = listener.Url + "fail", BarkDeviceKey = "key",

@@ -2,7 +2,16 @@ namespace GachaOps.Core.Models;
 
 public sealed record ToolUpdateCheckResult(string? InstalledVersion, string LatestVersion)
 {
-    public bool UpdateAvailable => InstalledVersion != LatestVersion;
+    public bool UpdateAvailable => IsNewer(LatestVersion, InstalledVersion);
+
+    /// <summary>Versions such as "v5.9.0" compare by number; others, such as dates, by text. Unknown is always older.</summary>
+    internal static bool IsNewer(string latest, string? installed)
+    {
+        if (installed is null) return true;
+        static Version? Parse(string text) => Version.TryParse(text.TrimStart('v').Split('-')[0], out var version) ? version : null;
+        return Parse(latest) is { } latestVersion && Parse(installed) is { } installedVersion
+            ? latestVersion > installedVersion : string.CompareOrdinal(latest, installed) > 0;
+    }
 }
 
 /// <summary>What an update reports its progress through.</summary>

@@ -1,6 +1,9 @@
 // Loopback stand-in for the services GachaOps talks to: the Bark and ntfy push servers, a QQ bot's
-// OneBot v11 HTTP API and QQ Mail's SMTP server. It delivers nothing: it prints each message it
-// receives. HTTP listens on 127.0.0.1:5080 and SMTP on 127.0.0.1:2525 (arguments: HTTP port, SMTP port).
+// OneBot v11 HTTP API and QQ Mail's SMTP server, and the release API and site that tool updates
+// read. It delivers nothing: it prints each message it receives. A repository's releases are the
+// folders stubs/releases/<owner>/<repo>/<tag>/, the newest tag last; an archive is such a folder,
+// zipped. HTTP listens on 127.0.0.1:5080 and SMTP on 127.0.0.1:2525 (arguments: HTTP port, SMTP port).
+using System.IO.Compression;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -33,6 +36,22 @@ app.MapPost("/send_private_msg", async (HttpRequest request) =>
     return Results.Json(new JsonObject { ["status"] = "ok", ["retcode"] = 0, ["data"] = new JsonObject { ["message_id"] = 1 } });
 });
 
+var releases = Path.Combine(SourceDirectory(), "..", "releases");
+app.MapGet("/repos/{owner}/{repo}/releases/latest", (string owner, string repo) =>
+{
+    var tags = Directory.Exists(Path.Combine(releases, owner, repo)) ? Directory.GetDirectories(Path.Combine(releases, owner, repo)).Select(Path.GetFileName).Order().ToArray() : [];
+    return tags.Length == 0 ? Results.NotFound() : Results.Json(new JsonObject { ["tag_name"] = tags[^1] });
+});
+app.MapGet("/{owner}/{repo}/releases/download/{tag}/{asset}", (string owner, string repo, string tag, string asset) =>
+{
+    var folder = Path.Combine(releases, owner, repo, tag);
+    if (!Directory.Exists(folder)) return Results.NotFound();
+    var archive = new MemoryStream();
+    ZipFile.CreateFromDirectory(folder, archive);
+    Print("发布站点", $"{owner}/{repo} {tag} → {asset}");
+    return Results.File(archive.ToArray(), "application/zip", asset);
+});
+
 var smtp = new TcpListener(IPAddress.Loopback, smtpPort);
 smtp.Start();
 _ = Task.Run(async () =>
@@ -41,6 +60,8 @@ _ = Task.Run(async () =>
 });
 Console.WriteLine($"stand-in server: HTTP http://127.0.0.1:{httpPort}/, SMTP 127.0.0.1:{smtpPort}");
 app.Run();
+
+static string SourceDirectory([System.Runtime.CompilerServices.CallerFilePath] string path = "") => Path.GetDirectoryName(path)!;
 
 static async Task<JsonNode> ReadJsonAsync(HttpRequest request)
     => JsonNode.Parse(await new StreamReader(request.Body).ReadToEndAsync()) ?? new JsonObject();
