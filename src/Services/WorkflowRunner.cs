@@ -235,6 +235,7 @@ public sealed class WorkflowRunner
         var stopRequested = false;
         var shouldRerunAutomatically = false;
         IReadOnlyList<WorkflowTaskSetting> rerunTasks = Array.Empty<WorkflowTaskSetting>();
+        IReadOnlyList<ToolPreparationWarning> updateWarnings = Array.Empty<ToolPreparationWarning>();
 
         void Queue_StatusChanged(ToolStatusUpdate update)
         {
@@ -405,7 +406,6 @@ public sealed class WorkflowRunner
         _queue.RunRecorded += _runHistory.Record;
         _queue.LogReceived += _host.OnToolLog;
         _preparation.UpdateActivityChanged += _host.OnToolUpdateActivity;
-        IReadOnlyList<ToolPreparationWarning> updateWarnings = Array.Empty<ToolPreparationWarning>();
         try
         {
             await PrepareAndRunQueueAsync();
