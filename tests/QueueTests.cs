@@ -67,4 +67,16 @@ public class QueueTests
         }
         finally { running.Kill(entireProcessTree: true); }
     }
+
+    [Fact]
+    public void Maa_waits_for_its_exit_only_when_its_config_says_it_exits()
+    {
+        var settings = StandInTools.Install((ToolId.Maa, "finish"));
+        var maa = StandInTools.Adapters.Single(adapter => adapter.ToolId == ToolId.Maa);
+        Assert.Equal(CompletionFinalizationPolicy.CompleteOnEvidence, maa.GetFinalizationPolicy(settings));
+        var config = Path.Combine(Path.GetDirectoryName(settings.MaaPath)!, "config", "gui.json");
+        Directory.CreateDirectory(Path.GetDirectoryName(config)!);
+        File.WriteAllText(config, """{ "Configurations": { "Default": { "MainFunction.ActionAfterCompleted": "ExitMaa" } } }""");
+        Assert.Equal(CompletionFinalizationPolicy.RequireProcessExit, maa.GetFinalizationPolicy(settings));
+    }
 }
