@@ -27,7 +27,7 @@ public sealed class WorkflowRunHistory(
 
     public void Record(RunRecord record)
     {
-        //書き込みは呼出し順に連結する
+        // Writes are chained in call order.
         Task<bool> previous;
         lock (_gate)
         {
